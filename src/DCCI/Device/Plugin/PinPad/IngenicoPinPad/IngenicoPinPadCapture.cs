@@ -262,8 +262,8 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         }
 
         /// <summary>
-        /// Each value is expected to be a PropertyInfo, not a plain value; any other type throws
-        /// the cast and stops the rest of the loop, recorded as Error.
+        /// Assigns each value to the public property of its name; a value of the wrong type throws
+        /// and stops the rest of the loop, recorded as Error.
         /// </summary>
         public void SetValues(Dictionary<string, object> newValues)
         {
@@ -279,14 +279,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
                             PropertyInfo setProperty = (PropertyInfo)_properties[kvp.Key];
                             if (setProperty.GetSetMethod() != null)
                             {
-                                PropertyInfo valProperty = (PropertyInfo)kvp.Value;
-                                if (valProperty.GetGetMethod() != null)
-                                {
-                                    // The value is read from this instance through the supplied
-                                    // PropertyInfo, so it must describe a readable property of
-                                    // this type.
-                                    setProperty.SetValue(this, valProperty.GetValue(this, null), null);
-                                }
+                                setProperty.SetValue(this, kvp.Value, null);
                             }
                         }
                     }
@@ -398,7 +391,6 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
                     catch (Exception ex)
                     {
                         Error = (ex);
-                        this.State = Status.States.ExtensionException;
                     }
                 });
 
@@ -406,11 +398,8 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
                 t.Start();
                 t.Join();
 
-                // Error is sticky, so an error from any earlier step marks this capture as failed
-                // too.
-                if (Error != null)
-                    this.State = Status.States.ExtensionException;
-                else
+                // A failure on the device thread has already set ExtensionException.
+                if (this.State != Status.States.ExtensionException)
                     this.State = Status.States.ExtensionCaptured;
 
                 // The result is delivered only on success and only when a capture delegate has
@@ -530,11 +519,11 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         }
 
         /// <summary>
-        /// The handler is added before the state check, so each call adds another subscription and
-        /// status reports repeat.
+        /// The handler is hooked before the state check, once however often this is called.
         /// </summary>
         protected override void InitializeImpl(Dictionary<string, object> initParameters)
         {
+            this.PropertyChanged -= new PropertyChangedEventHandler(this.PropertyChangedEvent);
             this.PropertyChanged += new PropertyChangedEventHandler(this.PropertyChangedEvent);
 
             if ((State != Status.States.NotInitialized) && (State != Status.States.ExtensionNotStarted))
