@@ -19,7 +19,7 @@ namespace IngenicoPinPad.Tests
         const string Pan = "4000001234567899";
         readonly IngenicoPinPadCapture plugin = new IngenicoPinPadCapture();
         readonly BlockingCollection<Status> statuses = new BlockingCollection<Status>();
-        readonly List<Result> results = new List<Result>();
+        readonly BlockingCollection<Result> results = new BlockingCollection<Result>();
 
         public PluginTests()
         {
@@ -38,6 +38,15 @@ namespace IngenicoPinPad.Tests
                 if (status.State == end) return seen;
             }
             throw new TimeoutException(string.Join(", ", seen.Select(s => s.State + " " + s.Message)));
+        }
+
+        /// <summary>The next captured result; it is delivered after ExtensionCaptured.</summary>
+        PinCaptureResponse NextPin()
+        {
+            Result result;
+            Assert.True(results.TryTake(out result, 10000));
+            Assert.Equal(Result.DataTypes.Captured_Pin, result.TypeElement);
+            return (PinCaptureResponse)result.DataElement;
         }
 
         static Status.States[] States(List<Status> seen) => seen.Select(s => s.State).ToArray();
@@ -102,10 +111,10 @@ namespace IngenicoPinPad.Tests
             plugin.Capture(null);
             Until(Status.States.ExtensionCaptured);
 
-            Assert.All(results, r => Assert.Equal(Result.DataTypes.Captured_Pin, r.TypeElement));
-            PinCaptureResponse[] responses = results.Select(r => (PinCaptureResponse)r.DataElement).ToArray();
-            Assert.Equal(new[] { "041234FEDCBA9876", "06987655DCBA9876" }, responses.Select(r => r.EncryptedPIN));
-            Assert.StartsWith("00000000000005", responses[0].AdditionalSecurityInformation);
+            PinCaptureResponse first = NextPin();
+            Assert.Equal("041234FEDCBA9876", first.EncryptedPIN);
+            Assert.StartsWith("00000000000005", first.AdditionalSecurityInformation);
+            Assert.Equal("06987655DCBA9876", NextPin().EncryptedPIN);
         }
 
         [Fact]
@@ -124,14 +133,14 @@ namespace IngenicoPinPad.Tests
             List<Status> seen = Until(Status.States.ExtensionException);
             Assert.Equal(new[] { Status.States.ExtensionCapturing, Status.States.ExtensionException }, States(seen));
             Assert.Contains("EnablePINEntry", seen.Last().Message);
-            Assert.Empty(results);
+            Assert.Equal(0, results.Count);
         }
 
         [Fact]
         public void WrongStateIsReportedAndStopStartCaptureRecover()
         {
             Console.SetIn(new StringReader("1234\n"));
-            plugin.Initialize(null);
+            plugin.Initialize(new Dictionary<string, object> { { "PrimaryAccountNumber", Pan } });
             plugin.Capture(null);
             Assert.Equal("Invalid State", Until(Status.States.ExtensionException).Last().Message);
 
@@ -140,8 +149,8 @@ namespace IngenicoPinPad.Tests
             plugin.Start();
             Until(Status.States.ExtensionStarted);
             plugin.Capture(null);
-            Assert.Equal(Status.States.ExtensionCaptured, Until(Status.States.ExtensionCaptured).Last().State);
-            Assert.Single(results);
+            Until(Status.States.ExtensionCaptured);
+            Assert.Equal("041234FEDCBA9876", NextPin().EncryptedPIN);
         }
 
         [Fact]
