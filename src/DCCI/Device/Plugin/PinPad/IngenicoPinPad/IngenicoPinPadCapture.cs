@@ -54,8 +54,6 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         {
             Title = IngenicoPinPadCapture.DefaultTitle;
 
-            // GetProperties returns public members only, so MinPinLength and MaxPinLength are not
-            // in the map and cannot be set through SetValues.
             PropertyInfo[] properties = this.GetType().GetProperties();
             foreach (PropertyInfo info in properties)
             {
@@ -207,7 +205,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         [SRCategoryAttribute("OptionsCategory")]
         [Editor(typeof(System.ComponentModel.Design.MultilineStringEditor), typeof(UITypeEditor))]
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
-        int MinPinLength
+        public int MinPinLength
         {
             get { return _minPinLength; }
             set
@@ -222,7 +220,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         [SRCategoryAttribute("OptionsCategory")]
         [Editor(typeof(System.ComponentModel.Design.MultilineStringEditor), typeof(UITypeEditor))]
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
-        int MaxPinLength
+        public int MaxPinLength
         {
             get { return _maxPinLength; }
             set
@@ -304,6 +302,11 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             try
             {
                 this.State = Status.States.ExtensionStarting;
+                if (_pinPad != null)
+                {
+                    _pinPad.Dispose();
+                    _pinPad = null;
+                }
                 _pinPad = new OPOSWrapper(OPOSWrapper.CCOType.IngenicoPINPadDevice, this.DeviceModel);
                 _pinPad.DisplayText("This is test from plugin...");
                 this.State = Status.States.ExtensionStarted;
@@ -334,10 +337,10 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
                     _pinPad = new OPOSWrapper(OPOSWrapper.CCOType.IngenicoPINPadEDevice, this.DeviceModel);
                 }
                
-                // If clearing fails, the state is set to ExtensionException and then overwritten
-                // with ExtensionStarted on the next line.
+                // If clearing fails, the state stays ExtensionException.
                 ClearPinPadDisplay();
-                this.State = Status.States.ExtensionStarted;
+                if (this.State != Status.States.ExtensionException)
+                    this.State = Status.States.ExtensionStarted;
 
             }
             catch (Exception ex)
@@ -367,8 +370,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
 
                 Result rslt = new Result();
                 PinCaptureResponse resp = new PinCaptureResponse();
-                // The fixed 0 is passed through to the request unchanged; min and max PIN length
-                // come from fields that the host cannot set.
+                // The fixed 0 is passed through to the request unchanged.
                 PinCaptureRequest req = new PinCaptureRequest(EncryptionType, PrimaryAccountNumber, CaptureTimeout, PromptLanguageID, PromptID, 0, MinPinLength, MaxPinLength, KeyIndex);
 
                 // The device calls run on a dedicated MTA thread, and Join blocks this task until
@@ -646,10 +648,16 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         {
             if (_pinPad != null)
             {
-                // Input is cleared before the wrapper is disposed; it is the only call here that
-                // releases the device.
-                _pinPad.ClearInput();
-                _pinPad.Dispose();
+                // Input is cleared before the wrapper is disposed; the wrapper is disposed even if
+                // clearing throws.
+                try
+                {
+                    _pinPad.ClearInput();
+                }
+                finally
+                {
+                    _pinPad.Dispose();
+                }
             }
 
             if (this.PropertyChanged != null)
