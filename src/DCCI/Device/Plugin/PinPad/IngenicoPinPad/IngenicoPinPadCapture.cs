@@ -285,7 +285,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             }
             catch (Exception ex)
             {
-                Error = (ex);
+                Error = ex;
             }
         }
 
@@ -295,7 +295,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             // throwing.
             if ((this.State != Status.States.ExtensionReady) && (this.State != Status.States.ExtensionNotStarted))
             {
-                Error = (new Exception("Invalid State"));
+                Error = new Exception("Invalid State");
                 return;
             }
 
@@ -313,7 +313,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             }
             catch (Exception ex)
             {
-                Error = (ex);
+                Error = ex;
                 return;
             }
         }
@@ -322,7 +322,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         {
             if ((this.State != Status.States.ExtensionReady) && (this.State != Status.States.ExtensionNotStarted))
             {
-                Error = (new Exception("Invalid State"));
+                Error = new Exception("Invalid State");
                 return;
             }
 
@@ -345,7 +345,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             }
             catch (Exception ex)
             {
-                Error = (ex);
+                Error = ex;
                 return;
             }
         }
@@ -359,7 +359,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             // A repeat capture is allowed from ExtensionCaptured without restarting the device.
             if ((this.State != Status.States.ExtensionStarted) && (this.State != Status.States.ExtensionCaptured))
             {
-                Error = (new Exception("Invalid State"));
+                Error = new Exception("Invalid State");
                 return;
             }
 
@@ -392,7 +392,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
                     }
                     catch (Exception ex)
                     {
-                        Error = (ex);
+                        Error = ex;
                     }
                 });
 
@@ -415,7 +415,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             }
             catch (Exception ex)
             {
-                Error = (ex);
+                Error = ex;
                 this.State = Status.States.ExtensionException;
             }
 
@@ -432,7 +432,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             }
             catch (Exception ex)
             {
-                Error = (ex);
+                Error = ex;
                 this.State = Status.States.ExtensionException;
             }
         }
@@ -530,7 +530,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
 
             if ((State != Status.States.NotInitialized) && (State != Status.States.ExtensionNotStarted))
             {
-                Error = (new Exception("Invalid State"));
+                Error = new Exception("Invalid State");
                 return;
             }
 
@@ -557,7 +557,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
             // task.
             if ((State != Status.States.ExtensionStarted) && (State != Status.States.ExtensionCaptured) && (State != Status.States.ExtensionException))
             {
-                Error = (new Exception("Invalid State"));
+                Error = new Exception("Invalid State");
                 return;
             }
 
