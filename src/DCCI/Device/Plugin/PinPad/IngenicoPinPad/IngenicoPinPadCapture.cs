@@ -72,7 +72,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
         public bool LoggingEnabled { get; set; }
 
-        [Browsable(true), DefaultValue("PinPad Capture")]
+        [Browsable(true), DefaultValue(DefaultTitle)]
         [SRDisplayNameAttribute("ActivityTitleName")]
         [SRPropertyDescriptionAttribute("ActivityTitleDesc", "string Title")]
         [SRCategoryAttribute("OptionsCategory")]
@@ -510,7 +510,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         [XmlIgnore]
         public override DevType DeviceType
         {
-            get { return Calbevex.BELVIZA.DCCI.Device.Api.DevType.PinPad; }
+            get { return DevType.PinPad; }
         }
 
         [Browsable(false)]
@@ -639,9 +639,7 @@ namespace Calbevex.BELVIZA.DCCI.Device.Plugin.PinPad.IngenicoPinPad
         /// </summary>
         public override List<string> GetConnectedDeviceList()
         {
-            List<string> results = new List<string>();
-
-            return results;
+            return new List<string>();
         }
 
         public override void Dispose()
